@@ -212,13 +212,13 @@ public class clientSocket:TcpClient
          Thread .Sleep (ConnectTimeOut);
          if (socket != null)
          {
-             if (!socket.Connected)
+             if (socket.finishState == 0)
              {
-                 if (socket.finishState == 0)
+                 if (!socket.Connected)
                  {
                      socket.finishState = 1;
                      this.onConnected(socket);
-                     socket.EndConnect(Result);
+                     socket.Client.Close();
                  }
              }
          }
@@ -270,7 +270,13 @@ public class clientSocket:TcpClient
          clientSocket  socket=(clientSocket)ias.AsyncState ;
          if (socket.finishState == 1)
          {
-             socket.EndConnect(ias);
+             try
+             {
+                 socket.EndConnect(ias);
+             }
+             catch (Exception ex)
+             {
+             }
              return;
          }
          socket.finishState = 1;
@@ -334,7 +340,7 @@ public class clientSocket:TcpClient
          StateObject so = (StateObject)ar.AsyncState;
          int numberOfBytesRead;
          {
-             NetworkStream stream = GetStream();
+             NetworkStream stream = NetStream;
              if( so.workSocket == null || (so.workSocket.Connected ==false))
              {
                  try
@@ -345,8 +351,7 @@ public class clientSocket:TcpClient
                  }
                  catch (Exception ex)
                  {
-
-                     throw;
+                     this.onLog(this, ex.Message);
                  }
              }
              else
@@ -371,6 +376,10 @@ public class clientSocket:TcpClient
                              string log3 = "addqueue false addcount= " + addcount.ToString() + "  read=" + numberOfBytesRead.ToString() + " free =" + MessageBuff.GetFreeDateNum().ToString();
                              this.onLog(this, log3);
                          }
+                         //有消息处理函数时 取出完整的消息
+                         MessageDate msg;
+                         while (this._DataArrivaled != null && (msg = pre_Decode()) != null)
+                             this.onDataArr(this, msg);
                          //继续读取
 
                          stream.BeginRead(so.buffer, 0, StateObject.BUFFER_SIZE, new AsyncCallback(read_callback), so);
@@ -394,6 +403,10 @@ public class clientSocket:TcpClient
      }
     public  void DisConnect()
     {
+        if (StateObj != null)
+        {
+            StateObj.workSocket = null;
+        }
         if (NetStream != null)
         {
             NetStream.Close();
@@ -405,12 +418,6 @@ public class clientSocket:TcpClient
         this.onClose(this);
         Close();
         Dispose(true);
-      
-        if (StateObj != null)
-        {
-            StateObj.workSocket = null;
-            StateObj = null;
-        }
     }
    /// <summary>
    /// 发送数据包
