@@ -218,6 +218,23 @@ public class ClientSocketTests
             RunExample(StartEcho(), "hello world"));
     }
 
+    //测试进程看不到其他线程的异常 所以看关闭后 read_callback 是否还记录了读取的结束
+    [Fact]
+    public void DataArrivaled_HandlerDisConnects_ReadEndsWithoutThrowing()
+    {
+        TcpClient peer;
+        clientSocket socket = ConnectToPeer(out peer);
+        bool closed = false;
+        ManualResetEvent readEnded = new ManualResetEvent(false);
+        socket.SocketClose += s => closed = true;
+        socket.DataArrivaled2 += (s, log) => { if (closed) readEnded.Set(); };
+        socket.DataArrivaled += (s, msg) => s.DisConnect();
+        byte[] wire = Wire("bye");
+        peer.GetStream().Write(wire, 0, wire.Length);
+        Assert.True(readEnded.WaitOne(5000));
+        peer.Close();
+    }
+
     [Fact]
     public void PeerClose_MessagesThatArrivedAreStillDecoded()
     {

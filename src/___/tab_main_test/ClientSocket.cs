@@ -398,6 +398,10 @@ public class clientSocket:TcpClient
                  {
                      this.onSocketError(this, ex.Message);
                  }
+                 catch (ObjectDisposedException ex)
+                 {//DisConnect 已关闭流
+                     this.onLog(this, ex.Message);
+                 }
              }          
          }
      }
