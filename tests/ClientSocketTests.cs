@@ -194,6 +194,22 @@ public class ClientSocketTests
     }
 
     [Fact]
+    public void SendMessage_PeerBusyForTwoSeconds_WaitsInsteadOfTimingOut()
+    {
+        TcpClient peer;
+        clientSocket socket = ConnectToPeer(out peer);
+        Task.Run(() =>
+        {
+            Thread.Sleep(2000);
+            byte[] buf = new byte[65536];
+            while (peer.GetStream().Read(buf, 0, buf.Length) > 0) ;
+        });
+        for (int i = 0; i < 1000; i++)
+            socket.SendMessage(NewMessage(new string('x', 1024)));
+        socket.DisConnect();
+    }
+
+    [Fact]
     public void PreDecode_MessageInTwoPieces_HandedOutWhenWhole()
     {
         TcpClient peer;

@@ -153,7 +153,7 @@ public class clientSocket:TcpClient
          this.Address = address;
          this.Port = port;
          this.MyIndex=Index;
-         this.SendTimeout = 60;
+         this.SendTimeout = 60 * 1000;
          this.SendBufferSize = 2048;
          this.ReceiveBufferSize = 5* 1024;
          this.NoDelay =true;
