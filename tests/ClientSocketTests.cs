@@ -97,6 +97,19 @@ public class ClientSocketTests
         }
     }
 
+    //backlog 1 的队列占满后 新的连接得不到应答
+    private static TcpListener HangingListener(List<TcpClient> fillers)
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(1);
+        for (bool answered = true; answered; )
+        {
+            fillers.Add(new TcpClient());
+            answered = fillers[fillers.Count - 1].BeginConnect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, null, null).AsyncWaitHandle.WaitOne(500);
+        }
+        return listener;
+    }
+
     [Theory]
     [InlineData("127.0.0.1")]
     [InlineData("localhost")]
@@ -157,20 +170,30 @@ public class ClientSocketTests
     [Fact]
     public void Example_HangingConnect_TimesOutOnceAndExitsNormally()
     {
-        //backlog 1 的队列占满后 新的连接得不到应答
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start(1);
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         List<TcpClient> fillers = new List<TcpClient>();
-        for (bool answered = true; answered; )
-        {
-            fillers.Add(new TcpClient());
-            answered = fillers[fillers.Count - 1].BeginConnect(IPAddress.Loopback, port, null, null).AsyncWaitHandle.WaitOne(500);
-        }
+        TcpListener listener = HangingListener(fillers);
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         Stopwatch clock = Stopwatch.StartNew();
         string output = RunExample(port, "hi");
         Assert.True(clock.ElapsedMilliseconds >= 2000);
         Assert.Equal("ConnectFinish: False\nSocketClose\n", output);
+        fillers.ForEach(f => f.Close());
+        listener.Stop();
+    }
+
+    [Fact]
+    public void DisConnect_WhileConnectPending_NothingMoreIsReported()
+    {
+        List<TcpClient> fillers = new List<TcpClient>();
+        TcpListener listener = HangingListener(fillers);
+        clientSocket socket = new clientSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 0);
+        ConcurrentQueue<string> reports = new ConcurrentQueue<string>();
+        socket.SocketError += (s, e) => reports.Enqueue(e);
+        socket.ConnectFinish += (s, c) => reports.Enqueue("ConnectFinish");
+        socket.SockAsyncConnect();
+        socket.DisConnect();
+        Thread.Sleep(1000);
+        Assert.Empty(reports);
         fillers.ForEach(f => f.Close());
         listener.Stop();
     }

@@ -407,6 +407,7 @@ public class clientSocket:TcpClient
      }
     public  void DisConnect()
     {
+        finishState = 1;//连接未完成时 AsyncConnect 和 CheckTime 不再处理
         if (StateObj != null)
         {
             StateObj.workSocket = null;
