@@ -275,6 +275,21 @@ public class ClientSocketTests
     }
 
     [Fact]
+    public void DataArrivaled_HandlerRemoved_MessagesWaitForPreDecode()
+    {
+        TcpClient peer;
+        clientSocket socket = ConnectToPeer(out peer);
+        void handler(clientSocket s, MessageDate msg) { }
+        socket.DataArrivaled += handler;
+        socket.DataArrivaled -= handler;
+        byte[] wire = Wire("kept");
+        peer.GetStream().Write(wire, 0, wire.Length);
+        Assert.Equal("kept", Encoding.UTF8.GetString(WaitDecode(socket).MessageValue));
+        socket.DisConnect();
+        peer.Close();
+    }
+
+    [Fact]
     public void PeerClose_MessagesThatArrivedAreStillDecoded()
     {
         TcpClient peer;

@@ -51,11 +51,11 @@ public class clientSocket:TcpClient
      {
          add
          {
-             this._DataArrivaled += new DataArrivaledHandle(value);
+             this._DataArrivaled += value;
          }
          remove
          {
-             this._DataArrivaled -= new DataArrivaledHandle(value);
+             this._DataArrivaled -= value;
          }
      }
 
@@ -63,11 +63,11 @@ public class clientSocket:TcpClient
      {
          add
          {
-             this._ConnectFinish += new ConnectedHandle(value);
+             this._ConnectFinish += value;
          }
          remove
          {
-             this._ConnectFinish -= new ConnectedHandle(value);
+             this._ConnectFinish -= value;
          }
      }
 
@@ -75,11 +75,11 @@ public class clientSocket:TcpClient
      {
          add
          {
-             this._DataArrivaled2 += new DataArrivaledHandle2(value);
+             this._DataArrivaled2 += value;
          }
          remove
          {
-             this._DataArrivaled2 -= new DataArrivaledHandle2(value);
+             this._DataArrivaled2 -= value;
          }
      }
 
@@ -87,11 +87,11 @@ public class clientSocket:TcpClient
      {
          add
          {
-             this._SocketClose += new CloseHandle(value);
+             this._SocketClose += value;
          }
          remove
          {
-             this._SocketClose -= new CloseHandle(value);
+             this._SocketClose -= value;
          }
      }
 
@@ -99,11 +99,11 @@ public class clientSocket:TcpClient
      {
          add
          {
-             this._SocketError += new SocketErrorHandle(value);
+             this._SocketError += value;
          }
          remove
          {
-             this._SocketError -= new SocketErrorHandle(value);
+             this._SocketError -= value;
          }
      }
 
