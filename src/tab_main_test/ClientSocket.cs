@@ -169,7 +169,7 @@ public class clientSocket:TcpClient
              {
                  ip = IPAddress.Parse(Address);
              }
-             catch (Exception e)
+             catch (Exception)
              {
              }
              MsgSendOrder = 0;
@@ -200,8 +200,8 @@ public class clientSocket:TcpClient
      private void CheckConnectTime(IAsyncResult Result)
      {
          ParameterizedThreadStart ParStart = new ParameterizedThreadStart(CheckTime);
-         Thread tasklistener = new Thread(ParStart);
-         tasklistener.Start(Result);
+         Thread checkThread = new Thread(ParStart);
+         checkThread.Start(Result);
      }
      //超时线程函数
      private void CheckTime(object   obj)
@@ -238,7 +238,7 @@ public class clientSocket:TcpClient
             {
                 ip = IPAddress.Parse(Address);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             MsgSendOrder = 0;
@@ -274,7 +274,7 @@ public class clientSocket:TcpClient
              {
                  socket.EndConnect(ias);
              }
-             catch (Exception ex)
+             catch (Exception)
              {
              }
              return;
@@ -441,7 +441,7 @@ public class clientSocket:TcpClient
     public void SendMessage(MessageDate msg)
     {
         //加入Host oder ,CheckSum
-        if (msg.MessageSize > 1024)
+        if (msg.MessageSize > MessageDate.MessageMaxSize)
         {
             this.onSocketError(this, " the messageSize is to big  [1024]");
             return;

@@ -6,7 +6,7 @@ using System;
 public class MessageDate
 {
     public const int MessageHeadSize = 6;//消息头长度
-    private const int MessageMaxSize = 1024;//消息体最大长度
+    public const int MessageMaxSize = 1024;//消息体最大长度
     private static readonly byte[] EncryptKey = { 0x5A, 0xC3, 0x1E, 0x97, 0x6D, 0xB4, 0x29, 0xF0 };
     public int MessageSize;
     public ushort MessageOrder;
